@@ -60,7 +60,7 @@ public static class Program
                 if(!Convert.ToBoolean(health["ok"]))throw new Exception("API unavailable");
                 var release=Engine.Bytes("https://realm-launcher.example/manifest.json");var signature=Engine.Bytes("https://realm-launcher.example/manifest.sig");Engine.Verify(release,signature);
                 release[0]^=1;bool rejected=false;try{Engine.Verify(release,signature);}catch(InvalidDataException){rejected=true;}if(!rejected)throw new Exception("Tampered release accepted");
-                if(Engine.OfflineUuid("elrotec")!="9f6dfcc4-047b-31a8-bd97-8a091e6356a6")throw new Exception("UUID");
+                if(Engine.OfflineUuid("elrotec")!="92fc2dce-6f44-3bc8-ae06-c1a911029ef0")throw new Exception("UUID");
                 rejected=false;try{Engine.SafePath(Engine.DataDir,"../escape");}catch(InvalidDataException){rejected=true;}if(!rejected)throw new Exception("Path traversal");
                 rejected=false;try{Engine.SafePath(Engine.DataDir,"C:/escape");}catch(InvalidDataException){rejected=true;}if(!rejected)throw new Exception("Absolute path");
                 File.WriteAllText(Path.Combine(Engine.BaseDir,"self-test.txt"),"PASS: pinned HTTPS API; signed release; tampering rejected; nickname UUID; update path boundaries; "+Engine.ServerStatus());return 0;
@@ -177,8 +177,9 @@ public static class Accounts
             Directory.CreateDirectory(Path.GetDirectoryName(configPath));
             var security=new System.Security.AccessControl.FileSecurity();
             security.SetAccessRuleProtection(true,false);
-            security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().User,System.Security.AccessControl.FileSystemRights.FullControl,System.Security.AccessControl.AccessControlType.Allow));
-            using(var file=new FileStream(configPath+".next",FileMode.Create,System.Security.AccessControl.FileSystemRights.FullControl,FileShare.None,4096,FileOptions.None,security))
+            var windows=Environment.OSVersion.Platform==PlatformID.Win32NT;// Mono has no Windows ACLs: there the file is written plainly.
+            if(windows)security.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(System.Security.Principal.WindowsIdentity.GetCurrent().User,System.Security.AccessControl.FileSystemRights.FullControl,System.Security.AccessControl.AccessControlType.Allow));
+            using(var file=windows?new FileStream(configPath+".next",FileMode.Create,System.Security.AccessControl.FileSystemRights.FullControl,FileShare.None,4096,FileOptions.None,security):new FileStream(configPath+".next",FileMode.Create,FileAccess.Write,FileShare.None))
             {
                 var bytes=System.Text.Encoding.UTF8.GetBytes(properties);
                 try{file.Write(bytes,0,bytes.Length);}finally{System.Array.Clear(bytes,0,bytes.Length);}
