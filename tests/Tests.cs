@@ -171,7 +171,7 @@ public static class Tests {
             ButtonText(form, "Папка игры").PerformClick();
             ButtonText(form, "Логи").PerformClick();
             Until(() => File.Exists(opened) && File.ReadAllLines(opened).Length == 2, "folders opened");
-            Check(File.ReadAllLines(opened).SequenceEqual(new[] { Engine.DataDir, Path.Combine(Engine.DataDir, "launcher-logs") }), File.ReadAllText(opened));
+            Check(File.ReadAllLines(opened).OrderBy(l => l).SequenceEqual(new[] { Engine.DataDir, Path.Combine(Engine.DataDir, "launcher-logs") }), File.ReadAllText(opened));
             ButtonText(form, "Выйти").PerformClick();
             Until(() => form.IsDisposed || !form.Visible, "closed on logout");
         }

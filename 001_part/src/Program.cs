@@ -151,8 +151,9 @@ public static class Accounts
             {
                 using(var reader=new StreamReader(exception.Response.GetResponseStream(),System.Text.Encoding.UTF8))
                 {
-                    var values=Engine.Json.Deserialize<System.Collections.Generic.Dictionary<string,object>>(reader.ReadToEnd());
-                    if(values.ContainsKey("error"))throw new InvalidOperationException(values["error"].ToString());
+                    System.Collections.Generic.Dictionary<string,object> values=null;
+                    try{values=Engine.Json.Deserialize<System.Collections.Generic.Dictionary<string,object>>(reader.ReadToEnd());}catch(ArgumentException){}
+                    if(values!=null&&values.ContainsKey("error"))throw new InvalidOperationException(values["error"].ToString());
                 }
             }
             throw new IOException("Не удалось связаться с сервером проекта. Проверь подключение к интернету.");
