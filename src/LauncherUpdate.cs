@@ -14,7 +14,6 @@ using System.Web.Script.Serialization;
 public static class LauncherUpdate {
   public const string Version = "0.1.30";
   const string Origin = "https://release-host.example/";
-  static System.Net.Security.RemoteCertificateValidationCallback bs;
 
   public static LauncherDescriptor Validate(byte[] raw, byte[] signature) {
     if (raw.Length>8192) throw new InvalidDataException("Слишком большой манифест.");
