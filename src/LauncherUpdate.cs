@@ -94,7 +94,7 @@ public static class UpdaterProgram {
   }
   static int Run(string[] args) {
     bool test=Array.IndexOf(args,"--test")>=0, worker=Array.IndexOf(args,"--worker")>=0;
-    string root=Engine.BaseDir, exe=Path.Combine(root,"Launcher.exe"), previous=Path.Combine(root,"Launcher.previous.exe"); bool replaced=false, resm=false;
+    string root=Engine.BaseDir, exe=Path.Combine(root,"Launcher.exe"), previous=Path.Combine(root,"Launcher.previous.exe"); bool replaced=false, resumeOnFailure=false;
     int readyArg=Array.IndexOf(args,"--ready"); string token=readyArg<0 ? null : args[readyArg+1];
     try {
       if(token!=null && !Regex.IsMatch(token,"^[a-f0-9]{32}$")) throw new InvalidDataException("Неверное подтверждение.");
@@ -107,7 +107,7 @@ public static class UpdaterProgram {
         bool writable=false; try { using(FileStream probe=new FileStream(Path.Combine(root,".update-permission"),FileMode.Create,FileAccess.Write,FileShare.None,1,FileOptions.DeleteOnClose)){} writable=true; } catch(UnauthorizedAccessException){}
         if(!writable) { string self=Assembly.GetExecutingAssembly().Location; var p=Process.Start(new ProcessStartInfo(self,string.Join(" ",Array.ConvertAll(args,Engine.Quote))+" --worker"){UseShellExecute=true,Verb="runas"}); try{ Acknowledge(token); p.WaitForExit(); Resume(exe,test,false); return p.ExitCode; }finally{ if(p!=null)p.Dispose(); } }
       }
-      WaitForParent(int.Parse(args[1]),exe,token,test); resm=true;
+      WaitForParent(int.Parse(args[1]),exe,token,test); resumeOnFailure=true;
       string next=Engine.SafePath(root,"Launcher.next.exe"); File.Copy(source,next,true); if(Engine.Hash(next)!=desc.sha256) throw new InvalidDataException("Повреждение при копировании.");
       ReplaceWithRetry(next,exe,previous); replaced=true;
       if(!Probe(exe)) throw new IOException("Новая версия не прошла проверку запуска.");
@@ -117,7 +117,7 @@ public static class UpdaterProgram {
     } catch(Exception ex) {
       if(replaced) { ReplaceWithRetry(previous,exe,null); File.WriteAllText(Path.Combine(Engine.UserDir,"updates","failed-version.txt"),args[0]); }
       Directory.CreateDirectory(Engine.UserDir); File.WriteAllText(Path.Combine(Engine.UserDir,"updater-error.txt"),ex.ToString());
-      if(resm || replaced) Resume(exe,test,worker);
+      if(resumeOnFailure || replaced) Resume(exe,test,worker);
       return 1;
     }
   }

@@ -520,11 +520,9 @@ public class RealmShell : Window {
         var stateText=SettingsText(canForget?"Компьютер запомнен":"Вход не сохранён",13,B("#EEE0C4"));stateText.Margin=new Thickness(0,0,0,12);rememberStack.Children.Add(stateText);
         var stateHint=SettingsText(canForget?"Лаунчер войдёт автоматически при следующем запуске.":"Сохрани вход, чтобы не вводить пароль при каждом запуске.",10,Muted);stateHint.Margin=new Thickness(0,0,0,14);rememberStack.Children.Add(stateHint);
         var newChoiceHint=SettingsText("До 30 дней · без сохранения пароля",9,B("#BDA4D7"));newChoiceHint.Margin=new Thickness(0,0,0,10);rememberStack.Children.Add(newChoiceHint);
-        var recoveryHint2=SettingsText("Сохранённый вход защищён твоей учётной записью Windows.",9,Muted);recoveryHint2.Margin=new Thickness(0,0,0,16);rememberStack.Children.Add(recoveryHint2);
-        // This local button hides the remember checkbox field inside this method, and the field is
-        // not touched here.
-        var remember=Button(canForget?"Забыть вход":"Запомнить вход",async()=>await ChangeRememberedLogin(),false);
-        remember.Content=canForget?"Забыть вход":"Запомнить вход";remember.FontSize=10;remember.Name="AccountRemember";remember.HorizontalAlignment=HorizontalAlignment.Stretch;remember.Margin=new Thickness(0);rememberStack.Children.Add(remember);
+        var protectionHint=SettingsText("Сохранённый вход защищён твоей учётной записью Windows.",9,Muted);protectionHint.Margin=new Thickness(0,0,0,16);rememberStack.Children.Add(protectionHint);
+        var rememberButton=Button(canForget?"Забыть вход":"Запомнить вход",async()=>await ChangeRememberedLogin(),false);
+        rememberButton.Content=canForget?"Забыть вход":"Запомнить вход";rememberButton.FontSize=10;rememberButton.Name="AccountRemember";rememberButton.HorizontalAlignment=HorizontalAlignment.Stretch;rememberButton.Margin=new Thickness(0);rememberStack.Children.Add(rememberButton);
         var exitStack=new StackPanel();
         var exitCard=new Border{Name="AccountExitCard",Background=B("#ED152329"),CornerRadius=new CornerRadius(6),BorderBrush=B("#4A4B49"),BorderThickness=new Thickness(1),Padding=new Thickness(20,14,20,14),Margin=new Thickness(10,0,0,0),Child=exitStack};
         details.Children.Add(exitCard);
