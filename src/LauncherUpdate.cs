@@ -45,7 +45,7 @@ public static class LauncherUpdate {
   public static void Apply(string version,bool test) {
     string hash=Engine.Resource("updater.sha256").Trim(); string helperDir=Engine.SafePath(Engine.UserDir,"updates/helper-"+hash); Directory.CreateDirectory(helperDir); string helper=Path.Combine(helperDir,"Updater.exe");
     if(!File.Exists(helper) || Engine.Hash(helper)!=hash){ using(Stream s=typeof(LauncherUpdate).Assembly.GetManifestResourceStream("UpdaterPayload")) using(FileStream f=File.Create(helper+".part")){ if(s==null) throw new InvalidDataException("Нет модуля обновления."); s.CopyTo(f);} if(Engine.Hash(helper+".part")!=hash) throw new InvalidDataException("Повреждён модуль обновления."); if(File.Exists(helper)) File.Replace(helper+".part",helper,null); else File.Move(helper+".part",helper); }
-    Guid token=Guid.NewGuid(); string nonce=token.ToString("N"); string acknowledge=Engine.SafePath(Engine.UserDir,"updates/ready-"+nonce);
+    string nonce=Guid.NewGuid().ToString("N"); string acknowledge=Engine.SafePath(Engine.UserDir,"updates/ready-"+nonce);
     string arg=Engine.Quote(version)+" "+Process.GetCurrentProcess().Id+" --root "+Engine.Quote(Engine.BaseDir)+" --ready "+nonce+(test?" --test":"");
     var p=Process.Start(new ProcessStartInfo(helper,arg){UseShellExecute=false,CreateNoWindow=true});
     try {

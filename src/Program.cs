@@ -50,8 +50,7 @@ public static class Program
             if(args.Length>1&&args[0]=="--prepare-client")
             {
                 Engine.DataDir=Path.GetFullPath(args[1]);
-                var progress=new Progress<TransferProgress>();
-                Engine.Update(progress,System.Threading.CancellationToken.None);
+                Engine.Update(new Progress<TransferProgress>(),System.Threading.CancellationToken.None);
                 return 0;
             }
             if(args.Length>0&&args[0]=="--self-test")

@@ -276,7 +276,7 @@ public class RealmShell : Window {
         if(accent) {
             // Angle 0 makes the accent gradient run left to right.
             b.Background=new LinearGradientBrush(Color.FromRgb(234,175,94),Color.FromRgb(173,125,200),0);
-            b.Foreground=B("#181D27");b.FontWeight=FontWeights.Normal;b.BorderThickness=new Thickness(0);
+            b.Foreground=B("#181D27");b.BorderThickness=new Thickness(0);
         }
         b.Click+=(s,e)=>{try{click();}catch(Exception ex){if(notice!=null)notice.Text="Не удалось выполнить действие: "+ex.GetBaseException().Message;}};
         return b;
@@ -295,7 +295,7 @@ public class RealmShell : Window {
             button.Margin=new Thickness(0,0,10,0);button.MinHeight=42;button.Height=42;
             button.BorderThickness=new Thickness(0);button.HorizontalContentAlignment=HorizontalAlignment.Left;
             button.Tag=destination;
-            button.Template=(ControlTemplate)this.Resources["NavigationButtonTemplate"];
+            button.Template=(ControlTemplate)Resources["NavigationButtonTemplate"];
             navigation.Children.Add(button);
         }
     }
@@ -522,7 +522,7 @@ public class RealmShell : Window {
         var newChoiceHint=SettingsText("До 30 дней · без сохранения пароля",9,B("#BDA4D7"));newChoiceHint.Margin=new Thickness(0,0,0,10);rememberStack.Children.Add(newChoiceHint);
         var protectionHint=SettingsText("Сохранённый вход защищён твоей учётной записью Windows.",9,Muted);protectionHint.Margin=new Thickness(0,0,0,16);rememberStack.Children.Add(protectionHint);
         var rememberButton=Button(canForget?"Забыть вход":"Запомнить вход",async()=>await ChangeRememberedLogin(),false);
-        rememberButton.Content=canForget?"Забыть вход":"Запомнить вход";rememberButton.FontSize=10;rememberButton.Name="AccountRemember";rememberButton.HorizontalAlignment=HorizontalAlignment.Stretch;rememberButton.Margin=new Thickness(0);rememberStack.Children.Add(rememberButton);
+        rememberButton.FontSize=10;rememberButton.Name="AccountRemember";rememberButton.HorizontalAlignment=HorizontalAlignment.Stretch;rememberButton.Margin=new Thickness(0);rememberStack.Children.Add(rememberButton);
         var exitStack=new StackPanel();
         var exitCard=new Border{Name="AccountExitCard",Background=B("#ED152329"),CornerRadius=new CornerRadius(6),BorderBrush=B("#4A4B49"),BorderThickness=new Thickness(1),Padding=new Thickness(20,14,20,14),Margin=new Thickness(10,0,0,0),Child=exitStack};
         details.Children.Add(exitCard);
@@ -771,10 +771,7 @@ public class RealmShell : Window {
         // Tick labels for selected gigabyte values, with 4 and 6 drawn in a highlight brush. Each
         // label stores its value in Tag for positioning.
         foreach(int gb in new[]{2,4,6,8,12,16,24}){
-            string text=gb.ToString();
-            double size=8;
-            Brush colour=gb==4||gb==6?B("#E8C17F"):Muted;
-            var label=SettingsText(text,size,colour);
+            var label=SettingsText(gb.ToString(),8,gb==4||gb==6?B("#E8C17F"):Muted);
             label.Width=20;label.TextAlignment=TextAlignment.Center;label.Tag=gb;memoryScale.Children.Add(label);
         }
         // Places each label under the thumb centre for its value. The Slider style gives the thumb
@@ -805,12 +802,11 @@ public class RealmShell : Window {
         var guideCards=new[]{new[]{"ПРОЦЕССОР","CpuHardwareCard"},new[]{"ВИДЕОКАРТА","GpuHardwareCard"}};
         // Builds the CPU and GPU cards in the two columns. Each holds one of the shared text
         // blocks that profileChanged fills.
-        for(int i=0;i<guideCards.Length;i++){
-            var guideCard=guideCards[i];
+        foreach(var guideCard in guideCards){
             bool isCpu=guideCard[1]=="CpuHardwareCard";
             var cardStack=new StackPanel();
             var heading=SettingsText(guideCard[0],11,B("#E2C494"));heading.Margin=new Thickness(0,0,0,10);cardStack.Children.Add(heading);
-            cardStack.Children.Add(isCpu?(UIElement)cpu:video);
+            cardStack.Children.Add(isCpu?cpu:video);
             var card=new Border{Name=guideCard[1],Background=B("#10242B"),BorderBrush=B("#455B58"),BorderThickness=new Thickness(1),CornerRadius=new CornerRadius(4),Padding=new Thickness(10,12,10,10),Margin=isCpu?new Thickness(0,0,5,0):new Thickness(5,0,0,0),Child=cardStack};
             Grid.SetColumn(card,isCpu?0:1);guideGrid.Children.Add(card);
         }
@@ -857,7 +853,7 @@ public class RealmShell : Window {
         };
         graphics.SelectionChanged+=(s,e)=>profileChanged();profileChanged();
         var bottom=new Grid{Margin=new Thickness(0,14,0,0)};bottom.ColumnDefinitions.Add(new ColumnDefinition());bottom.ColumnDefinitions.Add(new ColumnDefinition{Width=GridLength.Auto});Grid.SetRow(bottom,1);content.Children.Add(bottom);
-        var version=SettingsText("Лаунчер 0.1.30",10,Muted);version.VerticalAlignment=VerticalAlignment.Center;bottom.Children.Add(version);
+        var version=SettingsText("Лаунчер "+LauncherUpdate.Version,10,Muted);version.VerticalAlignment=VerticalAlignment.Center;bottom.Children.Add(version);
         var actions=new StackPanel{Orientation=Orientation.Horizontal};Grid.SetColumn(actions,1);bottom.Children.Add(actions);
         var cancel=Button("Отменить",()=>Navigate("packs"),false);cancel.MinWidth=124;cancel.Margin=new Thickness(0,0,10,0);actions.Children.Add(cancel);
         // Copies the page state into prefs and saves it. The preset goes through
